@@ -329,17 +329,14 @@ namespace SqlRunner
                 
                 string logfile = Application.StartupPath + "\\EvmeriaIMUpdate.log";
 
-                // When the file does not exist yet, the entry is written without the FAILED marker
-                // and is not added to errorMessages, even if success is false.
                 if (!File.Exists(logfile))
                 {
                     using (StreamWriter sw = File.CreateText(logfile))
                     {
                         sw.WriteLine(DateTime.Now + " - " + "Log started");
-                        sw.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
                     }
                 }
-                else
+
                 {
                     using (StreamWriter sw = File.AppendText(logfile))
                     {
