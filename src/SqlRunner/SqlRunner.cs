@@ -239,11 +239,12 @@ namespace SqlRunner
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                
-                // Any exception during reporting ends the application, whether or not the UI is
-                // shown.
+                // Any exception during reporting is logged as the failed overall result and ends
+                // the application, whether or not the UI is shown.
+                Logging("COMPLETE!", "Overall result = FAILED " + ex.Message, false, false);
                 Application.Exit();
                 base.Close();
             }
