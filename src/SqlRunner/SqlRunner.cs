@@ -389,11 +389,7 @@ namespace SqlRunner
             // shows while the load handler runs.
             foreach (EvmeriaIMUpdate_Common.Common.LoggingObj loggingObj in loggingCol.ToList())
             {
-                string EventStrValue = loggingObj.EventStr;
-                string MessageStrValue = loggingObj.MessageStr;
-                bool SuccessValue = loggingObj.Success;
-                bool ReturnToDashValue = loggingObj.ReturnToDash;
-                Logging(EventStrValue, MessageStrValue, SuccessValue, ReturnToDashValue);
+                Logging(loggingObj.EventStr, loggingObj.MessageStr, loggingObj.Success, loggingObj.ReturnToDash);
                 this.Refresh();
             }
         }
