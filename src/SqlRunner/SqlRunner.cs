@@ -222,7 +222,7 @@ namespace SqlRunner
 
                     if (!webRefResult) // wait 30 seconds and then retry
                     {
-                        Thread.Sleep(30000);
+                        Thread.Sleep(serviceTimeout);
                     }
                 }
 
